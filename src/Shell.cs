@@ -1,0 +1,65 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Threading;
+using Forms=System.Windows.Forms;
+namespace StudyTime {
+public sealed class Shell {
+ private readonly Store store;
+ private readonly Forms.NotifyIcon tray;
+ private readonly TextBlock today=new TextBlock(),status=new TextBlock{VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(6,0,6,0)};
+ private readonly TextBox goal=Box(60),title=Box(160),category=Box(100),content=new TextBox{AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,Height=90,Margin=new Thickness(2)};
+ private readonly Button pause,finish;
+ private string lastSessionId;
+ public Window Main{get;private set;}
+ public Shell(Store store){
+  this.store=store;pause=Act("暂停/继续",store.TogglePause);finish=Act("结束",Finish);
+  Main=new Window{Title="学习时光",Width=900,Height=860,Content=new ScrollViewer{Content=Stack(Orientation.Vertical,
+   Group("今日",today,Row(Label("每日目标（分钟）"),goal,Act("设置目标",()=>store.SetGoal(Minutes(goal))))),
+   Group("计时",Row(Label("标题"),title,Label("类别"),category,Act("开始计时",()=>store.Begin("",title.Text,category.Text))),Row(status,pause,finish)),
+   Group("学习内容",content,Row(Act("保存学习内容",SaveContent))))}};
+  Main.ContentRendered+=delegate{if(store.LoadNotice.Length>0)MessageBox.Show(Main,store.LoadNotice,"学习时光");};
+  // Closing only hides the window while the tray icon stands; 退出 removes the icon before the
+  // shutdown, so the shutdown really closes it.
+  Main.Closing+=(s,e)=>{if(tray.Visible){e.Cancel=true;Main.Hide();}};
+  var menu=new Forms.ContextMenuStrip();menu.Items.Add("打开",null,delegate{Open();});
+  // WinForms would show its own dialog for an exception thrown in its handler; through the
+  // dispatcher it reaches Program.cs's handler.
+  menu.Items.Add("退出",null,delegate{Main.Dispatcher.BeginInvoke((Action)Quit);});
+  tray=new Forms.NotifyIcon{Icon=System.Drawing.SystemIcons.Application,Text="学习时光",ContextMenuStrip=menu,Visible=true};tray.DoubleClick+=delegate{Open();};
+  // Saving every 30 seconds moves CheckpointUtcMs on, the time up to which a timer left running
+  // is kept after a crash.
+  int ticks=0;var clock=new DispatcherTimer{Interval=TimeSpan.FromSeconds(1)};clock.Tick+=delegate{ShowClock();if(store.IsRunning&&++ticks%30==0)store.Save();};clock.Start();
+  Refresh();
+ }
+ private static TextBox Box(double width,string text=""){return new TextBox{Width=width,Text=text,Margin=new Thickness(2)};}
+ private static TextBlock Label(string text){return new TextBlock{Text=text,VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(6,0,2,0)};}
+ private static StackPanel Stack(Orientation orientation,params UIElement[] items){var panel=new StackPanel{Orientation=orientation,Margin=new Thickness(2)};foreach(var item in items)panel.Children.Add(item);return panel;}
+ private static StackPanel Row(params UIElement[] items){return Stack(Orientation.Horizontal,items);}
+ private static GroupBox Group(string header,params UIElement[] rows){return new GroupBox{Header=header,Content=Stack(Orientation.Vertical,rows),Margin=new Thickness(6)};}
+ /// <summary>
+ /// Every action refreshes the whole window when it succeeds.
+ /// </summary>
+ private Button Act(string text,Action action){var button=new Button{Content=text,Margin=new Thickness(2),Padding=new Thickness(8,1,8,1)};button.Click+=delegate{action();Refresh();};return button;}
+ private static int Minutes(TextBox box){int n;if(!Int32.TryParse(box.Text.Trim(),out n))throw new InvalidDataException("分钟数须为整数。");return n;}
+ private static string Clock(double seconds){long s=(long)seconds;return String.Format("{0}:{1:00}:{2:00}",s/3600,s/60%60,s%60);}
+ private void Open(){Main.Show();if(Main.WindowState==WindowState.Minimized)Main.WindowState=WindowState.Normal;Main.Activate();}
+ private void Quit(){
+  // When the save fails the timer still stops in memory, and the exception asks the user to keep
+  // the window open and export a backup.
+  try{store.Pause();}catch{store.PauseInMemory();throw;}
+  tray.Visible=false;tray.Dispose();Application.Current.Shutdown();
+ }
+ private void Finish(){var record=store.Finish();if(record!=null)lastSessionId=record.Id;else MessageBox.Show(Main,"本次计时不足 "+Store.MinimumStudySeconds/60+" 分钟，没有保存记录。","学习时光");}
+ private void SaveContent(){var entry=store.FindLatestContent(store.State.Active!=null?store.State.Active.Id:lastSessionId);store.SetStudyContent(entry==null?null:entry.Id,content.Text);}
+ private void ShowClock(){
+  var a=store.State.Active;today.Text="今日已学 "+Clock(store.SecondsOn(Store.Day(DateTime.Today)))+"，每日目标 "+store.State.GoalMinutes+" 分钟";
+  status.Text=a==null?"当前没有计时":a.Title+"（"+a.Category+"） "+Clock(store.ActiveSeconds(Store.NowMs()))+(store.IsRunning?" 计时中":" 已暂停");
+ }
+ private void Refresh(){ShowClock();goal.Text=store.State.GoalMinutes.ToString();pause.IsEnabled=finish.IsEnabled=store.State.Active!=null;}
+}
+}
