@@ -13,6 +13,10 @@ public sealed class Shell {
  private readonly Forms.NotifyIcon tray;
  private readonly TextBlock today=new TextBlock(),status=new TextBlock{VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(6,0,6,0)};
  private readonly TextBox goal=Box(60),title=Box(160),category=Box(100),content=new TextBox{AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,Height=90,Margin=new Thickness(2)};
+ private readonly TextBox planTitle=Box(160),planCategory=Box(100),planMinutes=Box(50);
+ private readonly DatePicker day=new DatePicker{SelectedDate=DateTime.Today,Margin=new Thickness(2)};
+ private readonly ListBox plans=Chooser<ListBox>();
+ private readonly ComboBox planTask=Chooser<ComboBox>();
  private readonly Button pause,finish;
  private string lastSessionId;
  public Window Main{get;private set;}
@@ -21,7 +25,12 @@ public sealed class Shell {
   Main=new Window{Title="学习时光",Width=900,Height=860,Content=new ScrollViewer{Content=Stack(Orientation.Vertical,
    Group("今日",today,Row(Label("每日目标（分钟）"),goal,Act("设置目标",()=>store.SetGoal(Minutes(goal))))),
    Group("计时",Row(Label("标题"),title,Label("类别"),category,Act("开始计时",()=>store.Begin("",title.Text,category.Text))),Row(status,pause,finish)),
-   Group("学习内容",content,Row(Act("保存学习内容",SaveContent))))}};
+   Group("学习内容",content,Row(Act("保存学习内容",SaveContent))),
+   Group("每日计划",Row(Label("日期"),day),plans,Row(Label("标题"),planTitle,Label("类别"),planCategory,Label("目标分钟"),planMinutes,Label("长期任务"),planTask),
+    Row(Act("添加计划",()=>store.AddPlan(PlanDay,planTitle.Text,planCategory.Text,Minutes(planMinutes),PlanTaskId)),Act("保存修改",()=>store.UpdatePlan(Picked(plans),planTitle.Text,planCategory.Text,Minutes(planMinutes),PlanTaskId)),
+     Act("完成",()=>{var p=Plan();store.SetPlanDone(p.Id,!p.Done);}),Act("删除",()=>store.DeletePlan(Picked(plans))),Act("开始计时",()=>{var p=Plan();store.Begin(p.Id,p.Title,p.Category);}))))}};
+  day.SelectedDateChanged+=delegate{Refresh();};
+  plans.SelectionChanged+=delegate{var p=store.State.Plans.FirstOrDefault(x=>x.Id==(string)plans.SelectedValue);if(p==null)return;planTitle.Text=p.Title;planCategory.Text=p.Category;planMinutes.Text=p.TargetMinutes.ToString();planTask.SelectedValue=p.LongTaskId;};
   Main.ContentRendered+=delegate{if(store.LoadNotice.Length>0)MessageBox.Show(Main,store.LoadNotice,"学习时光");};
   // Closing only hides the window while the tray icon stands; 退出 removes the icon before the
   // shutdown, so the shutdown really closes it.
@@ -45,8 +54,19 @@ public sealed class Shell {
  /// Every action refreshes the whole window when it succeeds.
  /// </summary>
  private Button Act(string text,Action action){var button=new Button{Content=text,Margin=new Thickness(2),Padding=new Thickness(8,1,8,1)};button.Click+=delegate{action();Refresh();};return button;}
+ /// <summary>
+ /// Lists show Value and select by Key, the id, so a refresh keeps the selected item.
+ /// </summary>
+ private static T Chooser<T>() where T:Selector,new(){return new T{DisplayMemberPath="Value",SelectedValuePath="Key",MinWidth=140,MaxHeight=160,Margin=new Thickness(2)};}
+ private static KeyValuePair<string,string> Pair(string key,string value){return new KeyValuePair<string,string>(key,value);}
+ private static void Fill(Selector list,IEnumerable<KeyValuePair<string,string>> rows){object keep=list.SelectedValue;list.ItemsSource=rows.ToList();list.SelectedValue=keep;}
+ private static string Picked(Selector list){if(list.SelectedValue==null)throw new InvalidDataException("请先在列表中选择一项。");return (string)list.SelectedValue;}
+ private static string Done(bool done){return done?"已完成 ":"未完成 ";}
  private static int Minutes(TextBox box){int n;if(!Int32.TryParse(box.Text.Trim(),out n))throw new InvalidDataException("分钟数须为整数。");return n;}
  private static string Clock(double seconds){long s=(long)seconds;return String.Format("{0}:{1:00}:{2:00}",s/3600,s/60%60,s%60);}
+ private string PlanDay{get{return Store.Day(day.SelectedDate??DateTime.Today);}}
+ private string PlanTaskId{get{return (string)planTask.SelectedValue??"";}}
+ private StudyPlan Plan(){string id=Picked(plans);return store.State.Plans.First(p=>p.Id==id);}
  private void Open(){Main.Show();if(Main.WindowState==WindowState.Minimized)Main.WindowState=WindowState.Normal;Main.Activate();}
  private void Quit(){
   // When the save fails the timer still stops in memory, and the exception asks the user to keep
@@ -60,6 +80,10 @@ public sealed class Shell {
   var a=store.State.Active;today.Text="今日已学 "+Clock(store.SecondsOn(Store.Day(DateTime.Today)))+"，每日目标 "+store.State.GoalMinutes+" 分钟";
   status.Text=a==null?"当前没有计时":a.Title+"（"+a.Category+"） "+Clock(store.ActiveSeconds(Store.NowMs()))+(store.IsRunning?" 计时中":" 已暂停");
  }
- private void Refresh(){ShowClock();goal.Text=store.State.GoalMinutes.ToString();pause.IsEnabled=finish.IsEnabled=store.State.Active!=null;}
+ private void Refresh(){
+  ShowClock();goal.Text=store.State.GoalMinutes.ToString();pause.IsEnabled=finish.IsEnabled=store.State.Active!=null;string date=PlanDay;
+  Fill(planTask,new[]{Pair("","无")}.Concat(store.State.LongTasks.Select(t=>Pair(t.Id,t.Title))));
+  Fill(plans,store.State.Plans.Where(p=>p.Date==date).Select(p=>Pair(p.Id,Done(p.Done)+p.Title+"（"+p.Category+"） "+Clock(store.SecondsOn(date,p.Id))+" / "+p.TargetMinutes+" 分钟"+store.State.LongTasks.Where(t=>t.Id==p.LongTaskId).Select(t=>" · 长期任务："+t.Title).FirstOrDefault())));
+ }
 }
 }

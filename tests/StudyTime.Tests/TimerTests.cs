@@ -10,7 +10,10 @@ public class TimerTests {
  /// Stands for the given time passed on the running timer.
  /// </summary>
  internal static void Pass(Store store,double seconds){store.State.Active.RunningSinceUtcMs-=seconds*1000;}
- internal static double AroundToday(Store store){return store.SecondsOn(Store.Day(DateTime.Today))+store.SecondsOn(Store.Day(DateTime.Today.AddDays(-1)));}
+ /// <summary>
+ /// Time that ran back across midnight counts for yesterday, so both days are summed.
+ /// </summary>
+ internal static double AroundToday(Store store,string planId=null){return store.SecondsOn(Store.Day(DateTime.Today),planId)+store.SecondsOn(Store.Day(DateTime.Today.AddDays(-1)),planId);}
  [Fact] public void GoalIsKeptAndRefusedOutsideItsRange(){
   string dir=NewFolder();var store=new Store(dir);store.SetGoal(90);Assert.Equal(90,new Store(dir).State.GoalMinutes);
   Assert.Throws<InvalidDataException>(()=>store.SetGoal(0));Assert.Throws<InvalidDataException>(()=>store.SetGoal(1441));
