@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -14,8 +15,10 @@ public sealed class Shell {
  private readonly TextBlock today=new TextBlock(),status=new TextBlock{VerticalAlignment=VerticalAlignment.Center,Margin=new Thickness(6,0,6,0)};
  private readonly TextBox goal=Box(60),title=Box(160),category=Box(100),content=new TextBox{AcceptsReturn=true,TextWrapping=TextWrapping.Wrap,Height=90,Margin=new Thickness(2)};
  private readonly TextBox planTitle=Box(160),planCategory=Box(100),planMinutes=Box(50);
+ private readonly TextBox taskTitle=Box(160),taskCategory=Box(100),taskStart=Box(90,Store.Day(DateTime.Today)),taskDue=Box(90),taskMinutes=Box(60);
+ private readonly TextBox manualTitle=Box(160),manualStart=Box(120),manualMinutes=Box(50);
  private readonly DatePicker day=new DatePicker{SelectedDate=DateTime.Today,Margin=new Thickness(2)};
- private readonly ListBox plans=Chooser<ListBox>();
+ private readonly ListBox plans=Chooser<ListBox>(),tasks=Chooser<ListBox>();
  private readonly ComboBox planTask=Chooser<ComboBox>();
  private readonly Button pause,finish;
  private string lastSessionId;
@@ -28,9 +31,14 @@ public sealed class Shell {
    Group("学习内容",content,Row(Act("保存学习内容",SaveContent))),
    Group("每日计划",Row(Label("日期"),day),plans,Row(Label("标题"),planTitle,Label("类别"),planCategory,Label("目标分钟"),planMinutes,Label("长期任务"),planTask),
     Row(Act("添加计划",()=>store.AddPlan(PlanDay,planTitle.Text,planCategory.Text,Minutes(planMinutes),PlanTaskId)),Act("保存修改",()=>store.UpdatePlan(Picked(plans),planTitle.Text,planCategory.Text,Minutes(planMinutes),PlanTaskId)),
-     Act("完成",()=>{var p=Plan();store.SetPlanDone(p.Id,!p.Done);}),Act("删除",()=>store.DeletePlan(Picked(plans))),Act("开始计时",()=>{var p=Plan();store.Begin(p.Id,p.Title,p.Category);}))))}};
+     Act("完成",()=>{var p=Plan();store.SetPlanDone(p.Id,!p.Done);}),Act("删除",()=>store.DeletePlan(Picked(plans))),Act("开始计时",()=>{var p=Plan();store.Begin(p.Id,p.Title,p.Category);}))),
+   Group("长期任务",tasks,Row(Label("标题"),taskTitle,Label("类别"),taskCategory,Label("开始日期"),taskStart,Label("截止日期（可空）"),taskDue,Label("目标分钟"),taskMinutes),
+    Row(Act("添加任务",()=>store.AddLongTask(taskTitle.Text,taskCategory.Text,taskStart.Text,taskDue.Text,Minutes(taskMinutes))),Act("保存修改",()=>store.UpdateLongTask(Picked(tasks),taskTitle.Text,taskCategory.Text,taskStart.Text,taskDue.Text,Minutes(taskMinutes))),
+     Act("完成",()=>{var t=Task();store.SetLongTaskDone(t.Id,!t.Done);}),Act("删除",()=>store.DeleteLongTask(Picked(tasks))),Act("开始计时",()=>store.BeginLongTask(Picked(tasks))))),
+   Group("补记",Row(Label("标题"),manualTitle,Label("开始（yyyy-MM-dd HH:mm）"),manualStart,Label("分钟"),manualMinutes,Act("补记",()=>store.AddManual(manualTitle.Text,When(manualStart),Minutes(manualMinutes))))))}};
   day.SelectedDateChanged+=delegate{Refresh();};
   plans.SelectionChanged+=delegate{var p=store.State.Plans.FirstOrDefault(x=>x.Id==(string)plans.SelectedValue);if(p==null)return;planTitle.Text=p.Title;planCategory.Text=p.Category;planMinutes.Text=p.TargetMinutes.ToString();planTask.SelectedValue=p.LongTaskId;};
+  tasks.SelectionChanged+=delegate{var t=store.State.LongTasks.FirstOrDefault(x=>x.Id==(string)tasks.SelectedValue);if(t==null)return;taskTitle.Text=t.Title;taskCategory.Text=t.Category;taskStart.Text=t.StartDate;taskDue.Text=t.DueDate;taskMinutes.Text=t.GoalMinutes.ToString();};
   Main.ContentRendered+=delegate{if(store.LoadNotice.Length>0)MessageBox.Show(Main,store.LoadNotice,"学习时光");};
   // Closing only hides the window while the tray icon stands; 退出 removes the icon before the
   // shutdown, so the shutdown really closes it.
@@ -63,10 +71,12 @@ public sealed class Shell {
  private static string Picked(Selector list){if(list.SelectedValue==null)throw new InvalidDataException("请先在列表中选择一项。");return (string)list.SelectedValue;}
  private static string Done(bool done){return done?"已完成 ":"未完成 ";}
  private static int Minutes(TextBox box){int n;if(!Int32.TryParse(box.Text.Trim(),out n))throw new InvalidDataException("分钟数须为整数。");return n;}
+ private static DateTime When(TextBox box){DateTime d;if(!DateTime.TryParseExact(box.Text.Trim(),"yyyy-MM-dd HH:mm",CultureInfo.InvariantCulture,DateTimeStyles.None,out d))throw new InvalidDataException("开始时间须为 yyyy-MM-dd HH:mm。");return d;}
  private static string Clock(double seconds){long s=(long)seconds;return String.Format("{0}:{1:00}:{2:00}",s/3600,s/60%60,s%60);}
  private string PlanDay{get{return Store.Day(day.SelectedDate??DateTime.Today);}}
  private string PlanTaskId{get{return (string)planTask.SelectedValue??"";}}
  private StudyPlan Plan(){string id=Picked(plans);return store.State.Plans.First(p=>p.Id==id);}
+ private LongTask Task(){string id=Picked(tasks);return store.State.LongTasks.First(t=>t.Id==id);}
  private void Open(){Main.Show();if(Main.WindowState==WindowState.Minimized)Main.WindowState=WindowState.Normal;Main.Activate();}
  private void Quit(){
   // When the save fails the timer still stops in memory, and the exception asks the user to keep
@@ -84,6 +94,7 @@ public sealed class Shell {
   ShowClock();goal.Text=store.State.GoalMinutes.ToString();pause.IsEnabled=finish.IsEnabled=store.State.Active!=null;string date=PlanDay;
   Fill(planTask,new[]{Pair("","无")}.Concat(store.State.LongTasks.Select(t=>Pair(t.Id,t.Title))));
   Fill(plans,store.State.Plans.Where(p=>p.Date==date).Select(p=>Pair(p.Id,Done(p.Done)+p.Title+"（"+p.Category+"） "+Clock(store.SecondsOn(date,p.Id))+" / "+p.TargetMinutes+" 分钟"+store.State.LongTasks.Where(t=>t.Id==p.LongTaskId).Select(t=>" · 长期任务："+t.Title).FirstOrDefault())));
+  Fill(tasks,store.State.LongTasks.Select(t=>Pair(t.Id,Done(t.Done)+t.Title+"（"+t.Category+"） "+t.StartDate+" 至 "+(t.DueDate.Length==0?"无截止日期":t.DueDate)+" "+Clock(store.LongTaskSeconds(t.Id))+" / "+t.GoalMinutes+" 分钟")));
  }
 }
 }
