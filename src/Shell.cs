@@ -1,8 +1,10 @@
+using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -35,7 +37,10 @@ public sealed class Shell {
    Group("长期任务",tasks,Row(Label("标题"),taskTitle,Label("类别"),taskCategory,Label("开始日期"),taskStart,Label("截止日期（可空）"),taskDue,Label("目标分钟"),taskMinutes),
     Row(Act("添加任务",()=>store.AddLongTask(taskTitle.Text,taskCategory.Text,taskStart.Text,taskDue.Text,Minutes(taskMinutes))),Act("保存修改",()=>store.UpdateLongTask(Picked(tasks),taskTitle.Text,taskCategory.Text,taskStart.Text,taskDue.Text,Minutes(taskMinutes))),
      Act("完成",()=>{var t=Task();store.SetLongTaskDone(t.Id,!t.Done);}),Act("删除",()=>store.DeleteLongTask(Picked(tasks))),Act("开始计时",()=>store.BeginLongTask(Picked(tasks))))),
-   Group("补记",Row(Label("标题"),manualTitle,Label("开始（yyyy-MM-dd HH:mm）"),manualStart,Label("分钟"),manualMinutes,Act("补记",()=>store.AddManual(manualTitle.Text,When(manualStart),Minutes(manualMinutes))))))}};
+   Group("补记",Row(Label("标题"),manualTitle,Label("开始（yyyy-MM-dd HH:mm）"),manualStart,Label("分钟"),manualMinutes,Act("补记",()=>store.AddManual(manualTitle.Text,When(manualStart),Minutes(manualMinutes))))),
+   // The cloud is a file in a folder that the user's cloud service syncs.
+   Group("备份与云端",Row(Act("导出备份",()=>Pick(new SaveFileDialog{FileName="学习时光备份-"+DateTime.Now.ToString("yyyyMMdd")+".json"},store.Export)),Act("导入备份",()=>Pick(new OpenFileDialog(),p=>MessageBox.Show(Main,"已导入 "+store.Import(p)+" 项。","学习时光"))),
+    Act("上传到云端",()=>Pick(new SaveFileDialog{FileName="学习时光-云端.json"},p=>File.WriteAllText(p,store.SharedSnapshot()))),Act("从云端同步",()=>Pick(new OpenFileDialog(),p=>store.ApplySharedSnapshot(File.ReadAllText(p,Encoding.UTF8)))))))}};
   day.SelectedDateChanged+=delegate{Refresh();};
   plans.SelectionChanged+=delegate{var p=store.State.Plans.FirstOrDefault(x=>x.Id==(string)plans.SelectedValue);if(p==null)return;planTitle.Text=p.Title;planCategory.Text=p.Category;planMinutes.Text=p.TargetMinutes.ToString();planTask.SelectedValue=p.LongTaskId;};
   tasks.SelectionChanged+=delegate{var t=store.State.LongTasks.FirstOrDefault(x=>x.Id==(string)tasks.SelectedValue);if(t==null)return;taskTitle.Text=t.Title;taskCategory.Text=t.Category;taskStart.Text=t.StartDate;taskDue.Text=t.DueDate;taskMinutes.Text=t.GoalMinutes.ToString();};
@@ -77,6 +82,7 @@ public sealed class Shell {
  private string PlanTaskId{get{return (string)planTask.SelectedValue??"";}}
  private StudyPlan Plan(){string id=Picked(plans);return store.State.Plans.First(p=>p.Id==id);}
  private LongTask Task(){string id=Picked(tasks);return store.State.LongTasks.First(t=>t.Id==id);}
+ private void Pick(FileDialog dialog,Action<string> use){dialog.Filter="JSON 文件|*.json";if(dialog.ShowDialog(Main)==true)use(dialog.FileName);}
  private void Open(){Main.Show();if(Main.WindowState==WindowState.Minimized)Main.WindowState=WindowState.Normal;Main.Activate();}
  private void Quit(){
   // When the save fails the timer still stops in memory, and the exception asks the user to keep
