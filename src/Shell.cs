@@ -73,7 +73,10 @@ public sealed class Shell {
  private static T Chooser<T>() where T:Selector,new(){return new T{DisplayMemberPath="Value",SelectedValuePath="Key",MinWidth=140,MaxHeight=160,Margin=new Thickness(2)};}
  private static KeyValuePair<string,string> Pair(string key,string value){return new KeyValuePair<string,string>(key,value);}
  private static void Fill(Selector list,IEnumerable<KeyValuePair<string,string>> rows){object keep=list.SelectedValue;list.ItemsSource=rows.ToList();list.SelectedValue=keep;}
- private static string Picked(Selector list){if(list.SelectedValue==null)throw new InvalidDataException("请先在列表中选择一项。");return (string)list.SelectedValue;}
+ /// <summary>
+ /// SelectedItem, not SelectedValue: an emptied list keeps its last SelectedValue.
+ /// </summary>
+ private static string Picked(Selector list){if(list.SelectedItem==null)throw new InvalidDataException("请先在列表中选择一项。");return (string)list.SelectedValue;}
  private static string Done(bool done){return done?"已完成 ":"未完成 ";}
  private static int Minutes(TextBox box){int n;if(!Int32.TryParse(box.Text.Trim(),out n))throw new InvalidDataException("分钟数须为整数。");return n;}
  private static DateTime When(TextBox box){DateTime d;if(!DateTime.TryParseExact(box.Text.Trim(),"yyyy-MM-dd HH:mm",CultureInfo.InvariantCulture,DateTimeStyles.None,out d))throw new InvalidDataException("开始时间须为 yyyy-MM-dd HH:mm。");return d;}
