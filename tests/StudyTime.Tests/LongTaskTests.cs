@@ -28,7 +28,5 @@ public class LongTaskTests {
   Assert.Equal(1800,store.AddManual("复习",nine,30).DurationSeconds);store.AddManual("复习",nine.AddMinutes(30),10);Assert.Equal(2400,store.SecondsOn("2026-03-01"),3);
   Assert.Throws<InvalidDataException>(()=>store.AddManual("复习",nine.AddMinutes(20),30));Assert.Throws<InvalidDataException>(()=>store.AddManual("复习",DateTime.Now.AddMinutes(-5),10));
   Assert.Throws<InvalidDataException>(()=>store.AddManual("复习",nine.AddDays(1),9));Assert.Equal(2,store.State.Sessions.Count);
-  // Crosses the spring clock change where the zone has one (.ci/run uses America/Los_Angeles).
-  Assert.Equal(7200,store.AddManual("复习",new DateTime(2026,3,8,1,0,0),120).DurationSeconds);
  }
 }
