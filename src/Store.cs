@@ -12,7 +12,7 @@ public sealed class TimeSegment {
  public double StartUtcMs{get;set;}
  public double EndUtcMs{get;set;}
  public TimeSegment(){}
- public TimeSegment(double a,double b){StartUtcMs=a;EndUtcMs=b;}
+ public TimeSegment(double start,double end){StartUtcMs=start;EndUtcMs=end;}
 }
 public sealed class StudyPlan {
  public string Id{get;set;}
@@ -225,7 +225,7 @@ public sealed class Store {
  }
  private void PauseInternal(){
   if(!IsRunning)return;
-  double now=NowMs();AppendActiveSegment(State,State.Active,State.Active.RunningSinceUtcMs.Value,now);State.Active.RunningSinceUtcMs=null;
+  AppendActiveSegment(State,State.Active,State.Active.RunningSinceUtcMs.Value,NowMs());State.Active.RunningSinceUtcMs=null;
  }
  public void Pause(){if(IsRunning)Change(PauseInternal);}
  /// <summary>
@@ -252,9 +252,9 @@ public sealed class Store {
  /// The day runs from local midnight to local midnight. A segment from 23:30 to 00:30 adds 1800
  /// seconds to each day.
  /// </summary>
- public double SecondsOn(string day,string planId=null,bool includeActive=true){DateTime date=ParseDay(day);double start=Ms(date),end=Ms(date.AddDays(1));double now=NowMs();double total=State.Sessions.Where(s=>planId==null||s.PlanId==planId).Sum(s=>Overlap(s.Segments,start,end));
+ public double SecondsOn(string day,string planId=null,bool includeActive=true){DateTime date=ParseDay(day);double start=Ms(date),end=Ms(date.AddDays(1));double total=State.Sessions.Where(s=>planId==null||s.PlanId==planId).Sum(s=>Overlap(s.Segments,start,end));
   // Only the part of the running stretch inside the day and before now is counted.
-  if(includeActive&&State.Active!=null&&(planId==null||State.Active.PlanId==planId)){total+=Overlap(State.Active.Segments,start,end);if(IsRunning)total+=Math.Max(0,Math.Min(now,end)-Math.Max(State.Active.RunningSinceUtcMs.Value,start))/1000;}
+  if(includeActive&&State.Active!=null&&(planId==null||State.Active.PlanId==planId)){total+=Overlap(State.Active.Segments,start,end);if(IsRunning)total+=Math.Max(0,Math.Min(NowMs(),end)-Math.Max(State.Active.RunningSinceUtcMs.Value,start))/1000;}
   return total;
  }
  /// <summary>
